@@ -28,7 +28,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICsvExportService, CsvExportService>();
         services.AddSingleton<ICsvImportService, CsvImportService>();
         services.AddSingleton<ILicenseService, LocalLicenseService>();
-        services.AddSingleton<IBackupService, LocalBackupService>();
+        services.AddSingleton<IBackupService>(_ => new LocalBackupService(customDbPath));
         services.AddSingleton<IQrCodeService, QrCodeService>();
         services.AddSingleton<IxdaNo.Data.Local.Sync.ISyncEngine, IxdaNo.Data.Local.Sync.LocalSyncEngine>();
         services.AddSingleton<IxdaNo.Data.Local.Sync.ILocalSyncServer, IxdaNo.Data.Local.Sync.LocalSyncServer>();

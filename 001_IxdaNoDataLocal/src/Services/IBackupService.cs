@@ -1,4 +1,4 @@
-using static IxdaNo.Data.Local.Services.BackupService;
+using static IxdaNo.Data.Local.Services.LocalBackupService;
 
 namespace IxdaNo.Data.Local.Services;
 

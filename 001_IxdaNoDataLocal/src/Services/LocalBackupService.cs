@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using IxdaNo.Shared.Interfaces;
 
 namespace IxdaNo.Data.Local.Services
 {
