@@ -17,7 +17,8 @@ public static class TestEnvironment
     [ModuleInitializer]
     public static void Init()
     {
-        Directory.CreateDirectory(Root);
+        // LocalApplicationData reads as "" while its folder is missing, so it is made here.
+        Directory.CreateDirectory(Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
     }
