@@ -17,8 +17,9 @@ public static class TestEnvironment
     [ModuleInitializer]
     public static void Init()
     {
-        // LocalApplicationData reads as "" while its folder is missing, so it is made here.
+        // A special folder reads as "" while it is missing, so the data and documents folders are made here.
         Directory.CreateDirectory(Path.Combine(Root, "data"));
+        Directory.CreateDirectory(Path.Combine(Root, "home", "Documents"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
     }
