@@ -11,7 +11,7 @@ public static class DatabasePathResolver
     public static string GetDatabaseFilePath(string dbFileName = "ixdano.db")
     {
         // Use local application data folder (e.g., C:\Users\Name\AppData\Local) for reliable writes
-        var appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxdaNo");
+        var appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "IxdaNo");
         
         // Directory.CreateDirectory is a no-op when the folder exists, so this check only saves a
         // call; SQLite cannot create the file if the folder is missing.

@@ -132,7 +132,7 @@ public class CsvExportService : ICsvExportService
         string saveDir = customFolderPath;
         if (string.IsNullOrWhiteSpace(saveDir))
         {
-            var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
             saveDir = Path.Combine(docs, "IxdaNo_Eksport");
         }
 

@@ -37,7 +37,7 @@ namespace IxdaNo.Data.Local.Services
             }
 
             var directory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 "IxdaNo");
 
             if (!Directory.Exists(directory))

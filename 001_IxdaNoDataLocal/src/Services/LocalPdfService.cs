@@ -641,7 +641,7 @@ namespace IxdaNo.Data.Local.Services
             string? folder = customFolderPath;
             if (string.IsNullOrWhiteSpace(folder))
             {
-                folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "IxdaNo_Protokoly");
+                folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "IxdaNo_Protokoly");
             }
 
             // CreateDirectory also creates any missing parent folders of a custom path.

@@ -22,7 +22,7 @@ public class LocalSyncEngine : ISyncEngine
 
     private static string GetSyncMetaFilePath()
     {
-        var dirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxdaNo");
+        var dirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "IxdaNo");
         return Path.Combine(dirPath, "sync_meta.json");
     }
 
@@ -109,7 +109,7 @@ public class LocalSyncEngine : ISyncEngine
             if (ext is not ".jpg" and not ".jpeg" and not ".png" and not ".webp") return null;
 
             return Path.Combine(
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxdaNo", "Photos"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "IxdaNo", "Photos"),
                 fileName);
         }
         catch

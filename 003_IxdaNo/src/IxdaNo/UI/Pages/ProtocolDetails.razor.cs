@@ -650,7 +650,7 @@ namespace IxdaNo.UI.Pages
             {
                 // Photos go under the user's local application data folder, which is created on
                 // first use.
-                var photosDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxdaNo", "Photos");
+                var photosDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "IxdaNo", "Photos");
                 if (!Directory.Exists(photosDir)) Directory.CreateDirectory(photosDir);
 
                 // A new GUID per file keeps names unique, so two uploads never overwrite each
