@@ -46,6 +46,9 @@ public class ProtocolDetailsTests : PageTestContext
     private void Listed(string section, string text) =>
         cut.WaitForAssertion(() => Assert.Contains(text, Section(section).QuerySelector("tbody")!.TextContent));
 
+    /// <summary>A re-render between finding an element and firing its event makes bunit refuse it; retry.</summary>
+    private void Act(Action action) => cut.WaitForAssertion(action);
+
     private static IElement Button(IRenderedComponent<IComponent> root, string text, IElement? within = null) =>
         (within?.QuerySelectorAll("button") ?? root.FindAll("button")).First(b => b.TextContent.Trim() == text || b.GetAttribute("title") == text);
 
@@ -55,10 +58,10 @@ public class ProtocolDetailsTests : PageTestContext
         await OpenAsync();
         var fuse = cut.FindComponents<MudSelect<string>>().Single(s => s.Instance.Label == "Zabezpieczenie");
         await cut.InvokeAsync(() => fuse.Instance.ValueChanged.InvokeAsync("B16 (Gniazda)"));
-        Field("Pętla", "Obwód").Input("Gn.1");
-        Field("Pętla", "Obwód").Blur();
-        Field("Pętla", "Zs [Ω]").Input("3.2");
-        Field("Pętla", "Zs [Ω]").KeyDown(Enter);
+        Act(() => Field("Pętla", "Obwód").Input("Gn.1"));
+        Act(() => Field("Pętla", "Obwód").Blur());
+        Act(() => Field("Pętla", "Zs [Ω]").Input("3.2"));
+        Act(() => Field("Pętla", "Zs [Ω]").KeyDown(Enter));
 
         cut.WaitForAssertion(() => Assert.Equal("Gn.2", Field("Pętla", "Obwód").GetAttribute("value")));
         var loop = Assert.Single((await Stored()).LoopImpedanceMeasurements);
@@ -69,19 +72,19 @@ public class ProtocolDetailsTests : PageTestContext
     public async Task RcdInsulationAndGroundingRowsAreSaved()
     {
         await OpenAsync();
-        Field("RCD", "Wyłącznik").Input("RCD kuchnia");
-        Field("RCD", "IΔn [mA]").Input("30");
-        Field("RCD", "tA [ms]").Input("25.5");
-        Field("RCD", "IA [mA]").Input("21");
-        Button(cut, "Dodaj", Section("RCD")).Click();
+        Act(() => Field("RCD", "Wyłącznik").Input("RCD kuchnia"));
+        Act(() => Field("RCD", "IΔn [mA]").Input("30"));
+        Act(() => Field("RCD", "tA [ms]").Input("25.5"));
+        Act(() => Field("RCD", "IA [mA]").Input("21"));
+        Act(() => Button(cut, "Dodaj", Section("RCD")).Click());
         Listed("RCD", "RCD kuchnia");
-        Field("izolacji", "Obwód").Input("L1-PE");
-        Field("izolacji", "Riso [MΩ]").Input("0.4");
-        Field("izolacji", "Riso [MΩ]").KeyDown(Enter);
+        Act(() => Field("izolacji", "Obwód").Input("L1-PE"));
+        Act(() => Field("izolacji", "Riso [MΩ]").Input("0.4"));
+        Act(() => Field("izolacji", "Riso [MΩ]").KeyDown(Enter));
         Listed("izolacji", "L1-PE");
-        Field("Uziemienie", "Miejsce pomiaru").Input("Uziom główny");
-        Field("Uziemienie", "Ra/Re [Ω]").Input("4.2");
-        Button(cut, "Dodaj", Section("Uziemienie")).Click();
+        Act(() => Field("Uziemienie", "Miejsce pomiaru").Input("Uziom główny"));
+        Act(() => Field("Uziemienie", "Ra/Re [Ω]").Input("4.2"));
+        Act(() => Button(cut, "Dodaj", Section("Uziemienie")).Click());
 
         Listed("Uziemienie", "Uziom główny");
         var p = await Stored();
@@ -97,9 +100,9 @@ public class ProtocolDetailsTests : PageTestContext
     {
         await OpenAsync(rows: p => p.InsulationMeasurements.Add(new() { Name = "Gn.1", Voltage = 500, R_Iso_Measured = 0.4 }));
 
-        Button(cut, "Edytuj", Section("izolacji")).Click();
-        Field("izolacji", "Riso [MΩ]").Input("250");
-        Button(cut, "Zapisz zmiany", Section("izolacji")).Click();
+        Act(() => Button(cut, "Edytuj", Section("izolacji")).Click());
+        Act(() => Field("izolacji", "Riso [MΩ]").Input("250"));
+        Act(() => Button(cut, "Zapisz zmiany", Section("izolacji")).Click());
 
         cut.WaitForAssertion(() => Assert.Equal(250, Stored().Result.InsulationMeasurements.Single().R_Iso_Measured));
         var iso = (await Stored()).InsulationMeasurements.Single();
@@ -111,7 +114,7 @@ public class ProtocolDetailsTests : PageTestContext
     {
         await OpenAsync(rows: p => p.RcdMeasurements.AddRange([new() { Name = "RCD 1" }, new() { Name = "RCD 2" }]));
 
-        Button(cut, "Usuń", Section("RCD")).Click();
+        Act(() => Button(cut, "Usuń", Section("RCD")).Click());
         dialogs.WaitForAssertion(() => Button(dialogs, "Tak").Click());
 
         cut.WaitForAssertion(() => Assert.Equal("RCD 2", Stored().Result.RcdMeasurements.Single().Name));
@@ -123,7 +126,7 @@ public class ProtocolDetailsTests : PageTestContext
         await OpenAsync();
         cut.FindComponents<MudTextField<string>>().Single(f => f.Instance.Label == "Zabezpieczenie główne").Find("input").Change("S301 C25");
         await cut.InvokeAsync(() => cut.FindComponent<MudDatePicker>().Instance.DateChanged.InvokeAsync(new DateTime(2031, 5, 20)));
-        Button(cut, "Zapisz dane").Click();
+        Act(() => Button(cut, "Zapisz dane").Click());
 
         cut.WaitForAssertion(() => Assert.Equal(new DateTime(2031, 5, 20), Stored().Result.NextExamDate));
         Assert.Equal("S301 C25", (await Stored()).MainProtection);
@@ -133,7 +136,7 @@ public class ProtocolDetailsTests : PageTestContext
     public async Task RoomAddedThroughPrompt()
     {
         await OpenAsync();
-        Button(cut, "Dodaj pomieszczenie").Click();
+        Act(() => Button(cut, "Dodaj pomieszczenie").Click());
         dialogs.WaitForAssertion(() => dialogs.Find("input").Change("Kuchnia"));
         Button(dialogs, "Zatwierdź").Click();
 
@@ -145,7 +148,7 @@ public class ProtocolDetailsTests : PageTestContext
     public async Task CsvImportAddsParsedRows()
     {
         await OpenAsync();
-        Button(cut, "Import SWZ z CSV").Click();
+        Act(() => Button(cut, "Import SWZ z CSV").Click());
         dialogs.WaitForAssertion(() => dialogs.Find("textarea").Input("Gniazda kuchnia;B16;0,85\nOświetlenie salon;B10;1,12"));
         dialogs.WaitForAssertion(() => Button(dialogs, "Dodaj do protokołu (2)").Click());
 
@@ -158,12 +161,12 @@ public class ProtocolDetailsTests : PageTestContext
     public async Task PdfAndCsvButtonsWriteTheirFiles()
     {
         await OpenAsync("PDF-CSV-8", p => p.LoopImpedanceMeasurements.Add(new() { Name = "Gn.1", FuseType = "B16", Zs_Measured = 0.5, IsPassed = true }));
-        var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
         Assert.StartsWith(TestEnvironment.Root, docs);
 
-        Button(cut, "Generuj PDF").Click();
+        Act(() => Button(cut, "Generuj PDF").Click());
         cut.WaitForAssertion(() => Assert.Single(Directory.GetFiles(Path.Combine(docs, "IxdaNo_Protokoly"), "Protokol_PDF-CSV-8_*.pdf")));
-        Button(cut, "Eksport CSV").Click();
+        Act(() => Button(cut, "Eksport CSV").Click());
         cut.WaitForAssertion(() => Assert.Single(Directory.GetFiles(Path.Combine(docs, "IxdaNo_Eksport"), "Pomiary_PDF-CSV-8_*.csv")));
     }
 }

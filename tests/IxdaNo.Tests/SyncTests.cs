@@ -18,7 +18,8 @@ public class SyncTests
     [Fact]
     public async Task P2PExchange_MergesBothSides_RefusesWrongToken_AndStopFreesPort()
     {
-        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxdaNo", "sync_meta.json"));
+        var syncMeta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "IxdaNo", "sync_meta.json");
+        if (File.Exists(syncMeta)) File.Delete(syncMeta);
         await using var a = await TestEnvironment.NewDataAsync();
         await using var b = await TestEnvironment.NewDataAsync();
         var repoA = a.GetRequiredService<IProtocolRepository>();

@@ -17,9 +17,7 @@ public static class TestEnvironment
     [ModuleInitializer]
     public static void Init()
     {
-        // A special folder reads as "" while it is missing, so the data and documents folders are made here.
-        Directory.CreateDirectory(Path.Combine(Root, "data"));
-        Directory.CreateDirectory(Path.Combine(Root, "home", "Documents"));
+        Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
     }
