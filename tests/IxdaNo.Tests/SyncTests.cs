@@ -87,6 +87,28 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task PreferredPortTaken_ServerBindsAnotherOne()
+    {
+        await using var sp = await TestEnvironment.NewDataAsync();
+        var taken = new TcpListener(IPAddress.Any, 0);
+        taken.Start();
+        var port = ((IPEndPoint)taken.LocalEndpoint).Port;
+        var server = sp.GetRequiredService<ILocalSyncServer>();
+        try
+        {
+            await server.StartAsync(port);
+
+            Assert.NotEqual(port, server.Port);
+            Assert.True(await sp.GetRequiredService<ILocalSyncClient>().PingAsync($"http://127.0.0.1:{server.Port}"));
+        }
+        finally
+        {
+            await server.StopAsync();
+            taken.Stop();
+        }
+    }
+
+    [Fact]
     public async Task CloudSync_IsNotAvailable()
     {
         await using var sp = await TestEnvironment.NewDataAsync();
