@@ -102,7 +102,11 @@ public class CsvTests
             new() { Name = "Obwód X", FuseType = "", Zs_Measured = 3.1, ShortCircuitCurrent = 74.2, IsPassed = false },
         },
         RcdMeasurements = { new() { Name = "RCD Kuchnia", RcdRatedCurrent = 30, RcdTripTime = 25.5, IsPassed = true } },
-        InsulationMeasurements = { new() { Name = "L1-PE", Voltage = 500, R_Iso_Measured = 250.5, IsPassed = true } },
+        InsulationMeasurements =
+        {
+            new() { Name = "L1-PE", Voltage = 500, R_Iso_Measured = 250.5, IsPassed = true },
+            new() { Name = "Obwód SELV oświetlenie", Voltage = 250, R_Iso_Measured = 0.7, IsPassed = true },
+        },
         GroundingMeasurements = { new() { Name = "Uziom \"A\"", Ra_Re_Measured = null, IsPassed = false } },
     };
 
@@ -128,13 +132,14 @@ public class CsvTests
             "2;Obwód X;;3,10;-;74,2;NIESPEŁNIONA",
             "1;RCD Kuchnia;30;25,5;-;≤ 300 ms;SPEŁNIA",
             "1;L1-PE;500;250,50;≥ 1.00 MΩ;SPEŁNIA",
+            "2;Obwód SELV oświetlenie;250;0,70;≥ 0.50 MΩ;SPEŁNIA",
             "1;\"Uziom \"\"A\"\"\";-;≤ 10.00 Ω (Odgromowe / Ochronne);NIESPEŁNIONA",
         };
         var positions = rows.Select(r => Array.IndexOf(lines, r)).ToArray();
         Assert.All(positions, p => Assert.True(p > 0));
         var sections = new[] { "## 1.", "## 2.", "## 3.", "## 4." }.Select(s => Array.FindIndex(lines, l => l.StartsWith(s))).ToArray();
         Assert.True(sections[0] < positions[0] && positions[1] < sections[1] && sections[1] < positions[2]
-            && positions[2] < sections[2] && sections[2] < positions[3] && positions[3] < sections[3] && sections[3] < positions[4]);
+            && positions[2] < sections[2] && sections[2] < positions[3] && positions[4] < sections[3] && sections[3] < positions[5]);
     }
 
     [Fact]

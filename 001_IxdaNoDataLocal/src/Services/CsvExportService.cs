@@ -103,9 +103,7 @@ public class CsvExportService : ICsvExportService
         {
             // When no voltage was recorded, 500 V is shown as the test voltage.
             var volts = m.Voltage.HasValue ? m.Voltage.Value.ToString("0", PolishCulture) : "500";
-            // Both branches produce the same requirement text, so the voltage does not change the
-            // threshold shown.
-            var threshold = m.Voltage.GetValueOrDefault(500) <= 500 ? "≥ 1.00 MΩ" : "≥ 1.00 MΩ";
+            var threshold = m.Voltage.GetValueOrDefault(500) <= 250 ? "≥ 0.50 MΩ" : "≥ 1.00 MΩ";
             sb.AppendLine($"{lpIso++};{Escape(m.Name)};{volts};{m.R_Iso_Measured.ToString("0.00", PolishCulture)};{threshold};{(m.IsPassed ? "SPEŁNIA" : "NIESPEŁNIONA")}");
         }
         sb.AppendLine();
