@@ -33,11 +33,16 @@ public class PdfTests
         var pdf = sp.GetRequiredService<IPdfService>();
         var profile = new TechnicianProfile { CompanyName = "Elektro-Pomiar", FullName = "Adam Nowak" };
 
-        var bytes = pdf.GeneratePdf(CsvTests.SampleProtocol(), profile);
+        var protocol = CsvTests.SampleProtocol();
+        protocol.Remarks = null!;
+
+        var bytes = pdf.GeneratePdf(protocol, profile);
 
         Assert.Equal("%PDF", Encoding.ASCII.GetString(bytes, 0, 4));
         var text = PdfText(bytes);
         Assert.Contains("12/2024", text);
+        // Without remarks, a protocol with failed readings is not called correctly done.
+        Assert.DoesNotContain("prawidłowo", text);
         Assert.Contains("Gn.1", text);
         Assert.Contains("RCD Kuchnia", text);
         Assert.Contains("L1-PE", text);

@@ -468,10 +468,11 @@ namespace IxdaNo.Data.Local.Services
                         bool globalSuccess = globalLoops && globalRcds && globalIns && globalGrounds && hasMeasurements && protocol.IsVisualInspectionPassed;
 
                         col.Item().Text("UWAGI, STWIERDZONE USTERKI I ZALECENIA:").FontSize(10).SemiBold();
-                        // Only a null Remarks gets the default "no remarks" text. An empty string
+                        // Only a null Remarks gets the default "no remarks" text, and it calls the
+                        // installation correctly done only under the positive verdict. An empty string
                         // leaves the box empty, and MinHeight keeps it visible.
                         col.Item().Border(1).BorderColor(Colors.Grey.Lighten2).Background(Colors.Grey.Lighten5).Padding(5).MinHeight(30)
-                             .Text(protocol.Remarks ?? "Brak uwag. Instalacja wykonana prawidłowo.").FontSize(10);
+                             .Text(protocol.Remarks ?? (globalSuccess ? "Brak uwag. Instalacja wykonana prawidłowo." : "Brak uwag.")).FontSize(10);
 
                         col.Item().Height(10);
 
