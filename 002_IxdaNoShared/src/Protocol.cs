@@ -93,14 +93,16 @@ public class Protocol : ISyncableEntity
     public bool Check_Diagrams { get; set; }
 
     /// <summary>
-    /// Reading is true only when all seven checks pass; setting it overwrites every check with the
-    /// same value.
+    /// Reading is true only when all seven checks pass; setting it to the other value overwrites
+    /// every check with it. Setting the value it already has changes nothing, so a serializer or
+    /// the database, which set it after the checks, keeps each check as stored.
     /// </summary>
     public bool IsVisualInspectionPassed
     {
         get => Check_ShockProtection && Check_FireProtection && Check_Conductors && Check_Settings && Check_Labels && Check_Access && Check_Diagrams;
         set
         {
+            if (value == IsVisualInspectionPassed) return;
             Check_ShockProtection = value;
             Check_FireProtection = value;
             Check_Conductors = value;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using IxdaNo.Data.Local.Repositories;
 using IxdaNo.Data.Local.Sync;
 using IxdaNo.Shared;
@@ -84,6 +85,24 @@ public class SyncTests
         }
         // The sender's own protocol is untouched by the merge.
         Assert.Single((await FindBySyncIdAsync(repoA, pa.SyncId)).LoopImpedanceMeasurements);
+    }
+
+    [Fact]
+    public async Task FirstPackageForANewPeer_HoldsOlderRowsWithEachVisualCheck()
+    {
+        await using var a = await TestEnvironment.NewDataAsync();
+        await using var b = await TestEnvironment.NewDataAsync();
+        var engineA = a.GetRequiredService<ISyncEngine>();
+        await a.GetRequiredService<IProtocolRepository>().CreateAsync(new Protocol { ProtocolNumber = "A/1", Check_ShockProtection = true, Check_Conductors = true });
+        // A has already synced with another peer since the protocol was written.
+        Assert.True((await engineA.ApplySyncPackageAsync(new SyncPackage(), "http://peer-b")).Success);
+
+        var package = await engineA.CreateSyncPackageAsync(await engineA.GetLastSyncTimeAsync("http://peer-c"));
+        var sent = JsonSerializer.Deserialize<SyncPackage>(JsonSerializer.Serialize(package))!;
+        Assert.True((await b.GetRequiredService<ISyncEngine>().ApplySyncPackageAsync(sent, "http://peer-a")).Success);
+
+        var p = Assert.Single(await b.GetRequiredService<IProtocolRepository>().GetAllAsync());
+        Assert.Equal((true, true, false), (p.Check_ShockProtection, p.Check_Conductors, p.Check_Labels));
     }
 
     [Fact]

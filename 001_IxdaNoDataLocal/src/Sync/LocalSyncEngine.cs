@@ -57,10 +57,10 @@ public class LocalSyncEngine : ISyncEngine
     public async Task<DateTime?> GetLastSyncTimeAsync(string? peerKey = null)
     {
         var meta = await LoadMetaStateAsync();
-        // A blank key or a peer with no entry of its own falls back to the global time of the last
-        // sync with any peer.
-        if (!string.IsNullOrWhiteSpace(peerKey) && meta.PeerLastSyncUtc.TryGetValue(peerKey, out var peerTime))
-            return peerTime;
+        // A blank key gives the global time of the last sync with any peer; a peer with no entry of
+        // its own gives null, so its first package is a full export.
+        if (!string.IsNullOrWhiteSpace(peerKey))
+            return meta.PeerLastSyncUtc.TryGetValue(peerKey, out var peerTime) ? peerTime : null;
         return meta.LastSyncUtc;
     }
 
