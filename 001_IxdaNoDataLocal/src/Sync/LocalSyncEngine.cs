@@ -272,11 +272,10 @@ public class LocalSyncEngine : ISyncEngine
         // the earlier SaveChangesAsync calls as well and the local store is left as it was before
         // the package.
         await using var transaction = await context.Database.BeginTransactionAsync();
+        var result = new SyncResult { Success = true };
 
         try
         {
-            var result = new SyncResult { Success = true };
-
             // 1. Scalanie klientów
             foreach (var incoming in package.Customers)
             {
@@ -652,6 +651,7 @@ public class LocalSyncEngine : ISyncEngine
 
             // Zatwierdzenie atomowej transakcji
             await transaction.CommitAsync();
+            result.Message = $"Pomyślnie zsynchronizowano: {result.ProtocolsSynced} protokołów, {result.MeasurementsSynced} pomiarów, {result.CustomersSynced} klientów, {result.InstrumentsSynced} mierników.";
 
             // Zapisz czas ostatniej synchronizacji z urządzeniem P2P
             var effectivePeerKey = !string.IsNullOrWhiteSpace(peerKey) ? peerKey : package.DeviceId;
@@ -660,13 +660,15 @@ public class LocalSyncEngine : ISyncEngine
             // both the global time and the peer's own entry.
             await SaveLastSyncTimeAsync(DateTime.UtcNow, effectivePeerKey);
 
-            result.Message = $"Pomyślnie zsynchronizowano: {result.ProtocolsSynced} protokołów, {result.MeasurementsSynced} pomiarów, {result.CustomersSynced} klientów, {result.InstrumentsSynced} mierników.";
             return result;
         }
         catch (Exception ex)
         {
-            // On any exception the whole package is undone and the error text is returned in the
-            // result instead of being thrown; the stored sync times are left untouched.
+            // After the commit (only the sync time failed to save) the merged rows stay and the
+            // result is a success; the old time makes the next exchange send those rows again.
+            if (context.Database.CurrentTransaction == null) return result;
+            // On any exception before it the whole package is undone and the error text is returned
+            // in the result instead of being thrown; the stored sync times are left untouched.
             await transaction.RollbackAsync();
             return new SyncResult { Success = false, Message = $"Błąd transakcji synchronizacji: {ex.Message}" };
         }
