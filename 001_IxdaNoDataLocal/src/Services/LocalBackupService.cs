@@ -142,9 +142,20 @@ namespace IxdaNo.Data.Local.Services
             {
                 var preRestoreSnapshotName = $"pre_restore_{DateTime.Now:yyyyMMdd_HHmmss_fff}.db";
                 var preRestorePath = Path.Combine(_backupsDirectory, preRestoreSnapshotName);
-                // The snapshot is a raw copy, so changes still held in the -wal file are not in
-                // it.
-                File.Copy(_dbPath, preRestorePath, true);
+                // The snapshot goes through SQLite's online backup, so changes still held in the -wal
+                // file are in it; a database SQLite cannot read is copied raw.
+                try
+                {
+                    await using var source = new SqliteConnection($"Data Source={_dbPath};Pooling=False");
+                    await using var snapshot = new SqliteConnection($"Data Source={preRestorePath};Pooling=False");
+                    await source.OpenAsync();
+                    await snapshot.OpenAsync();
+                    source.BackupDatabase(snapshot);
+                }
+                catch
+                {
+                    File.Copy(_dbPath, preRestorePath, true);
+                }
             }
 
             // 4. Inject selected backup into ixdano.db and erase stale WAL and SHM files
@@ -225,16 +236,10 @@ namespace IxdaNo.Data.Local.Services
         {
             var walPath = dbPath + "-wal";
             var shmPath = dbPath + "-shm";
-            try
-            {
-                if (File.Exists(walPath)) File.Delete(walPath);
-            }
-            catch { }
-            try
-            {
-                if (File.Exists(shmPath)) File.Delete(shmPath);
-            }
-            catch { }
+            // A file that cannot be deleted throws, so no copy is put beside a stale log that
+            // SQLite would replay onto it.
+            if (File.Exists(walPath)) File.Delete(walPath);
+            if (File.Exists(shmPath)) File.Delete(shmPath);
         }
 
         private static async Task<bool> CheckFileIntegrityAsync(string filePath)
