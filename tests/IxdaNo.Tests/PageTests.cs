@@ -103,6 +103,19 @@ public class PageTests : PageTestContext
         Assert.Equal("http://localhost/", Services.GetRequiredService<NavigationManager>().Uri);
     }
 
+    [Fact]
+    public async Task InstrumentDialogShowsThePassedInstrument()
+    {
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var meter = new Instrument { Model = "MPI-530", SerialNumber = "S1" };
+
+        await dialogs.InvokeAsync(() => Get<IDialogService>().ShowAsync<InstrumentDialog>("Przyrząd",
+            new DialogParameters<InstrumentDialog> { { x => x.Model, meter } }));
+
+        dialogs.WaitForAssertion(() => Assert.Equal(["MPI-530", "S1"], dialogs.FindAll("input").Take(2).Select(i => i.GetAttribute("value"))));
+    }
+
     [Theory]
     [InlineData(0, false)]
     [InlineData(31, true)]

@@ -14,6 +14,7 @@ public class InstrumentDialog : ComponentBase
     private MudForm form;
 
     // Główny model przekazany do okna
+    [Parameter]
     public Instrument Model { get; set; } = new Instrument();
 
     /// <summary>
