@@ -69,7 +69,7 @@ namespace IxdaNo.UI.Pages
                 activator.OpenComponent<MudButton>(0);
                 activator.AddComponentParameter(1, "Variant", Variant.Outlined);
                 activator.AddComponentParameter(2, "Color", Color.Warning);
-                activator.AddComponentParameter(3, "StartIcon", "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M14 2H6c-1.1 0-1.99.9-1.99 2L4 20c0 1.1.89 2 1.99 2H18c1.1 0 2-.9 2-2V8l-6-6zm4 18H6V4h7v5h5v11zM8 15.01l1.41 1.41L11 14.84V19h2v-4.16l1.59 1.59L16 15.01 12.01 11z\"/>");
+                activator.AddComponentParameter(3, "StartIcon", Icons.Material.Filled.UploadFile);
                 activator.AddComponentParameter(4, "Size", Size.Small);
                 activator.AddAttribute(5, "ChildContent", (RenderFragment)(content => content.AddContent(0, "Wczytaj plik CSV / TXT")));
                 activator.CloseComponent();
