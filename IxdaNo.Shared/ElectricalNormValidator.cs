@@ -39,12 +39,12 @@ public static class ElectricalNormValidator
             return null;
 
         // Upper-casing makes gG match the "GG" case below.
-        var char_type = match.Groups["type"].Value.ToUpperInvariant();
+        var characteristic = match.Groups["type"].Value.ToUpperInvariant();
         if (!double.TryParse(match.Groups["in"].Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var inAmps) || inAmps <= 0)
             return null;
 
         // Standard breaker tripping multipliers
-        double tripMultiplier = char_type switch
+        double tripMultiplier = characteristic switch
         {
             "B" => 5.0,  // Type B: 3In to 5In (conservative upper bound 5In)
             "C" => 10.0, // Type C: 5In to 10In

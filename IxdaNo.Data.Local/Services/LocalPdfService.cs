@@ -178,10 +178,10 @@ namespace IxdaNo.Data.Local.Services
                                     if (hasMeter)
                                     {
                                         c.Item().Text("PRZYRZĄD POMIAROWY:").FontSize(8).FontColor(Colors.Grey.Darken2);
-                                        var algorithm = !string.IsNullOrEmpty(protocol.MeterModel) ? protocol.MeterModel : protocol.MeterInfo;
+                                        var meterModel = !string.IsNullOrEmpty(protocol.MeterModel) ? protocol.MeterModel : protocol.MeterInfo;
                                         // The model falls back to MeterInfo. A null serial prints
                                         // as empty inside the parentheses.
-                                        c.Item().Text(algorithm + " (S/N: " + protocol.MeterSerial + ")").Bold();
+                                        c.Item().Text(meterModel + " (S/N: " + protocol.MeterSerial + ")").Bold();
                                         if (protocol.MeterCalibrationDate.HasValue)
                                         {
                                             c.Item().Text($"Ważność świadectwa wzorcowania: {protocol.MeterCalibrationDate:dd.MM.yyyy}").FontSize(8);

@@ -197,66 +197,66 @@ public class LocalSyncEngine : ISyncEngine
             // Local integer keys mean nothing on the peer, so every foreign key is also sent as
             // the parent's SyncId; a parent not found in the map leaves the SyncId field as it
             // was.
-            if (protocol.InstrumentId.HasValue && instrumentMap.TryGetValue(protocol.InstrumentId.Value, out var instId))
+            if (protocol.InstrumentId.HasValue && instrumentMap.TryGetValue(protocol.InstrumentId.Value, out var instrumentSyncId))
             {
-                protocol.InstrumentSyncId = instId;
+                protocol.InstrumentSyncId = instrumentSyncId;
             }
         }
 
         // Przypisz SyncId do pomieszczeń
         foreach (var room in package.Rooms)
         {
-            if (protocolMap.TryGetValue(room.ProtocolId, out var protoId))
+            if (protocolMap.TryGetValue(room.ProtocolId, out var protocolSyncId))
             {
-                room.ProtocolSyncId = protoId;
+                room.ProtocolSyncId = protocolSyncId;
             }
         }
 
         // Przypisz SyncId do pomiarów Zs
         foreach (var z in package.LoopImpedances)
         {
-            if (protocolMap.TryGetValue(z.ProtocolId, out var protoId))
+            if (protocolMap.TryGetValue(z.ProtocolId, out var protocolSyncId))
             {
-                z.ProtocolSyncId = protoId;
+                z.ProtocolSyncId = protocolSyncId;
             }
-            if (z.RoomId.HasValue && roomMap.TryGetValue(z.RoomId.Value, out var roomId))
+            if (z.RoomId.HasValue && roomMap.TryGetValue(z.RoomId.Value, out var roomSyncId))
             {
-                z.RoomSyncId = roomId;
+                z.RoomSyncId = roomSyncId;
             }
         }
 
         // Przypisz SyncId do pomiarów RCD
         foreach (var rcd in package.Rcds)
         {
-            if (protocolMap.TryGetValue(rcd.ProtocolId, out var protoId))
+            if (protocolMap.TryGetValue(rcd.ProtocolId, out var protocolSyncId))
             {
-                rcd.ProtocolSyncId = protoId;
+                rcd.ProtocolSyncId = protocolSyncId;
             }
-            if (rcd.RoomId.HasValue && roomMap.TryGetValue(rcd.RoomId.Value, out var roomId))
+            if (rcd.RoomId.HasValue && roomMap.TryGetValue(rcd.RoomId.Value, out var roomSyncId))
             {
-                rcd.RoomSyncId = roomId;
+                rcd.RoomSyncId = roomSyncId;
             }
         }
 
         // Przypisz SyncId do pomiarów Ra
         foreach (var ra in package.Groundings)
         {
-            if (protocolMap.TryGetValue(ra.ProtocolId, out var protoId))
+            if (protocolMap.TryGetValue(ra.ProtocolId, out var protocolSyncId))
             {
-                ra.ProtocolSyncId = protoId;
+                ra.ProtocolSyncId = protocolSyncId;
             }
         }
 
         // Przypisz SyncId do pomiarów Izolacji
         foreach (var iso in package.Insulations)
         {
-            if (protocolMap.TryGetValue(iso.ProtocolId, out var protoId))
+            if (protocolMap.TryGetValue(iso.ProtocolId, out var protocolSyncId))
             {
-                iso.ProtocolSyncId = protoId;
+                iso.ProtocolSyncId = protocolSyncId;
             }
-            if (iso.RoomId.HasValue && roomMap.TryGetValue(iso.RoomId.Value, out var roomId))
+            if (iso.RoomId.HasValue && roomMap.TryGetValue(iso.RoomId.Value, out var roomSyncId))
             {
-                iso.RoomSyncId = roomId;
+                iso.RoomSyncId = roomSyncId;
             }
         }
 
