@@ -63,14 +63,10 @@ public class Measurement
         else
         {
             double Uo = 230.0;
-            double In = 0; 
-            
+
             // Prąd znamionowy z oznaczenia (np "C16" -> In:16)
             var numbers = new string(FuseType.Where(char.IsDigit).ToArray());
-            if(double.TryParse(numbers, out double aVal))
-            {
-                In = aVal;
-            }
+            double.TryParse(numbers, out double In);
 
             // An In of 0 or an unparsed value leaves isLoopOk false, so the record fails.
             if(In > 0)

@@ -1,5 +1,3 @@
-using static IxdaNo.Data.Local.Services.LocalBackupService;
-
 namespace IxdaNo.Data.Local.Services;
 
 /// <summary>

@@ -297,11 +297,11 @@ namespace IxdaNo.UI.Pages
         {
             // The result is an untyped list, and the caller must cast it to the list type matching
             // TargetType. For an unknown type nothing is returned and the dialog stays open.
-            var parsedResult = TargetType switch
+            object? parsedResult = TargetType switch
             {
-                "SWZ" => (object)parsedLoops,
-                "RCD" => (object)parsedRcds,
-                "INSULATION" => (object)parsedInsulations,
+                "SWZ" => parsedLoops,
+                "RCD" => parsedRcds,
+                "INSULATION" => parsedInsulations,
                 _ => null
             };
 
